@@ -17,7 +17,7 @@ namespace SolidWorks.Interop.swconst
     public enum swSaveAsOptions_e { swSaveAsOptions_Silent = 1 }
     public enum swFileSaveError_e { swGenericSaveError = 1 }
     public enum swCustomInfoType_e { swCustomInfoText = 30 }
-    public enum swCustomPropertyAddOption_e { swCustomPropertyOnlyIfNew, swCustomPropertyReplaceValue }
+    public enum swCustomPropertyAddOption_e { swCustomPropertyReplaceValue = 2 }
 }
 
 namespace SolidWorks.Interop.swpublished
