@@ -107,9 +107,9 @@ namespace SelvaRia
                 rk.SetValue("Title", "quavoto AI CAD");
                 rk.SetValue("Description", "quavoto AI 驱动 SolidWorks 原生零件、装配、BOM 与工程图");
             }
-            using (RegistryKey statup = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\SolidWorks\AddInsStartup\{" + type.GUID.ToString().ToUpperInvariant() + "}"))
+            using (RegistryKey startup = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\SolidWorks\AddInsStartup\{" + type.GUID.ToString().ToUpperInvariant() + "}"))
             {
-                if (statup != null) statup.SetValue(null, 0, RegistryValueKind.DWord);
+                if (startup != null) startup.SetValue(null, 0, RegistryValueKind.DWord);
             }
         }
 
