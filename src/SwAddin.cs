@@ -32,8 +32,7 @@ namespace SelvaRia
                 // this instance using the cookie it supplied.
                 app.SetAddinCallbackInfo2(0, this, cookie);
                 string icon = CreateIcon();
-                dynamic taskpaneFrame = app.CreateTaskpaneView2(icon, "quavoto AI CAD");
-                _taskpane = taskpaneFrame;
+                _taskpane = app.CreateTaskpaneView2(icon, "quavoto AI CAD");
                 _host = new StudioHost(ThisSW);
                 dynamic pane = _taskpane;
                 // The task pane takes a 64-bit window handle, so the panel's control must already
